@@ -130,7 +130,7 @@ namespace PixivImageSearchAPI
 
                                     // APIを叩くURLを確定します
                                     StringBuilder builder = new StringBuilder();
-                                builder.Append("https://public-api.secure.pixiv.net/v1/search/works.json");
+                                builder.Append(System.Configuration.ConfigurationManager.AppSettings["PixivSearchURL"] ?? "https://public-api.secure.pixiv.net/v1/search/works.json");
                                 builder.Append("?mode=tag&image_sizes=large&q=");
                                 builder.Append(encorded_query);
                                 builder.Append("&per_page=");
@@ -266,7 +266,7 @@ namespace PixivImageSearchAPI
             try
             {
                 System.Net.HttpWebRequest req = (HttpWebRequest)WebRequest.Create(
-            "https://oauth.secure.pixiv.net/auth/token");
+            System.Configuration.ConfigurationManager.AppSettings["PixivAuthURL"] ?? "https://oauth.secure.pixiv.net/auth/token");
 
                 // メソッドにPOSTを指定
                 req.Method = "POST";
