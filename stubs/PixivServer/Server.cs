@@ -140,6 +140,8 @@ namespace PixivServer
                 res.StatusCode = 404;
                 return;
             }
+            // libgdiplus draws text safely on one thread at a time only.
+            lock (works)
             using (var bmp = new Bitmap(work.Width, work.Height))
             using (var stream = new MemoryStream())
             {
