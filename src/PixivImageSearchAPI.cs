@@ -85,6 +85,9 @@ namespace PixivImageSearchAPI
 
         // 検索結果のImageDataをリストとして保持するジェネリックリスト
         private List<ImageSearchAPILib.ImageData> images = new List<ImageSearchAPILib.ImageData>();
+        // ImageLoaded is raised under this lock, so its handlers never run at the same time, even
+        // for two searches.
+        private readonly object loadedLock = new object();
 
         // 一時的に追加していく検索結果を返すプロパティ。配列に変換して相互運用する
         public ImageSearchAPILib.ImageData[] ImageDatas
@@ -92,20 +95,26 @@ namespace PixivImageSearchAPI
             get
             {
                 // This returns a copy, so a caller holding the array does not see items added
-                // later by the running search.
-                return images.ToArray();
+                // later by the running search. Workers add to the list under its own lock, which is
+                // not held while ImageLoaded runs.
+                List<ImageSearchAPILib.ImageData> current = images;
+                lock (current)
+                {
+                    return current.ToArray();
+                }
             }
         }
 
 
         /// <summary>
-        /// Old results are cleared on the calling thread before the worker starts, so ImageDatas is
-        /// empty straight away.
+        /// Old results are replaced by an empty list on the calling thread before the worker starts,
+        /// so ImageDatas is empty straight away. The workers of an earlier search that is still
+        /// running go on adding to that search's own list.
         /// </summary>
         public void Search(string query)
         {
             // 前回の検索結果を消去します
-            images.Clear();
+            List<ImageSearchAPILib.ImageData> results = images = new List<ImageSearchAPILib.ImageData>();
             // Everything below runs on a worker task, so Search returns at once. SearchError,
             // ImageLoaded and SearchFinished are raised from background threads, not the UI
             // thread.
@@ -218,9 +227,13 @@ namespace PixivImageSearchAPI
                                         wc.Headers[HttpRequestHeader.Cookie] =
                                         "PHPSESSID=" + sessid;
 
+                                        // GDI+ reads the bitmap's source stream for the bitmap's
+                                        // whole lifetime, so it gets a copy that is never closed.
                                         using (Stream stream = wc.OpenRead(imageURL))
                                         {
-                                            bmp = new Bitmap(stream);
+                                            MemoryStream memory = new MemoryStream();
+                                            stream.CopyTo(memory);
+                                            bmp = new Bitmap(memory);
                                         }
                                     }
 
@@ -236,13 +249,16 @@ namespace PixivImageSearchAPI
                                     };
 
                                     // Adding and raising under one lock makes Index the exact
-                                    // position of this item in images. It also means ImageLoaded
-                                    // handlers never run at the same time. Indexes follow the
-                                    // order downloads finish, not the order of the search results.
-                                    lock (images)
+                                    // position of this item in this search's results. It also means
+                                    // ImageLoaded handlers never run at the same time. Indexes follow
+                                    // the order downloads finish, not the order of the search results.
+                                    lock (loadedLock)
                                     {
-                                        images.Add(imageData);
-                                        ImageLoaded(this, new ImageSearchAPILib.ImageLoadedEventArgs() { Index = images.Count - 1, ImageData = imageData });
+                                        lock (results)
+                                        {
+                                            results.Add(imageData);
+                                        }
+                                        ImageLoaded(this, new ImageSearchAPILib.ImageLoadedEventArgs() { Index = results.Count - 1, ImageData = imageData });
                                     }
                                 }
                                 catch (Exception ex)

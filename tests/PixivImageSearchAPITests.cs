@@ -117,6 +117,20 @@ namespace PixivImageSearchAPI.Tests
         }
 
         [Test]
+        public void Search_ANewSearchHoldsNoPictureOfTheOneStillRunning()
+        {
+            IImageSearchAPI api = Create("secret", 100m);
+            Assert.IsNotNull(Search(api, "風景"));
+            var finished = new CountdownEvent(2);
+            EventHandler onFinished = (s, e) => finished.Signal();
+            api.SearchFinished += onFinished;
+            api.Search("猫");
+            api.Search("風景");
+            Assert.IsTrue(finished.Wait(TimeSpan.FromSeconds(60)), "the searches never ended");
+            CollectionAssert.AreEquivalent(Works("風景").Keys, api.ImageDatas.Select(d => d.FileName));
+        }
+
+        [Test]
         public void Search_HonoursTheCount()
         {
             Assert.AreEqual(20, Search(Create("secret", 20m), "猫").Count);
