@@ -161,8 +161,7 @@ namespace PixivImageSearchAPI
                                     try
                                     {
 
-                                        string tmp = wc.DownloadString(builder.ToString());
-                                        jsonData = tmp;
+                                        jsonData = wc.DownloadString(builder.ToString());
                                     }
                                     catch (Exception ex)
                                     {
