@@ -121,7 +121,7 @@ namespace PixivImageSearchAPI
             Task.Factory.StartNew(() =>
                         {
                             // 検索キーワードをURLエンコードします
-                            string encorded_query = HttpUtility.UrlEncode(query);
+                            string encoded_query = HttpUtility.UrlEncode(query);
 
                             // アカウント認証を行っていない場合はログインしてトークンを取得します(ここで取得したトークンの有効期限は1時間です。)
                             if (token == null || sessid == null)
@@ -141,7 +141,7 @@ namespace PixivImageSearchAPI
                                     StringBuilder builder = new StringBuilder();
                                 builder.Append(System.Configuration.ConfigurationManager.AppSettings["PixivSearchURL"] ?? "https://public-api.secure.pixiv.net/v1/search/works.json");
                                 builder.Append("?mode=tag&image_sizes=large&q=");
-                                builder.Append(encorded_query);
+                                builder.Append(encoded_query);
                                 builder.Append("&per_page=");
                                 // The page size comes straight from the count control. The
                                 // designer limits it to 20–200 in steps of 50, so the default
